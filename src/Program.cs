@@ -892,4 +892,17 @@ print 参数:
         public const int PrinterNotFound = 5;
         public const int Timeout = 6;
     }
+
+    /// <summary>
+    /// The same exit codes under the names the engine code uses; each value comes from ExitCodes.
+    /// </summary>
+    internal enum ExitCode
+    {
+        Ok = ExitCodes.Ok,
+        General = ExitCodes.Error,
+        InvalidArgs = ExitCodes.Usage,
+        NotInstalled = ExitCodes.NotInstalled,
+        PrintFailed = ExitCodes.PrintFailed,
+        Timeout = ExitCodes.Timeout,
+    }
 }
