@@ -284,13 +284,14 @@ namespace BarTenderPrinter {
                 catch (Exception ex) { fail = Unwrap(ex); }
             }, System.Threading.Tasks.TaskCreationOptions.LongRunning);
             // On timeout, ElapsedMs is about the timeout value and the worker keeps running in the
-            // background.
+            // background, still writing into outcome, so the caller gets a new outcome instead.
             if (!task.Wait(timeout)) {
-                outcome.Success   = false;
-                outcome.Code      = (int)ExitCode.Timeout;
-                outcome.Message   = "打印超时（" + timeout + "ms），请检查打印机是否脱机、缺纸或被占用";
-                outcome.ElapsedMs = sw.ElapsedMilliseconds;
-                return outcome;
+                return new PrintOutcome {
+                    Success   = false,
+                    Code      = (int)ExitCode.Timeout,
+                    Message   = "打印超时（" + timeout + "ms），请检查打印机是否脱机、缺纸或被占用",
+                    ElapsedMs = sw.ElapsedMilliseconds
+                };
             }
             outcome.ElapsedMs = sw.ElapsedMilliseconds;
             if (fail != null) {
@@ -332,12 +333,14 @@ namespace BarTenderPrinter {
                 catch (Exception ex) { fail = Unwrap(ex); }
             }, System.Threading.Tasks.TaskCreationOptions.LongRunning);
             int timeout = timeoutMs <= 0 ? 60000 : timeoutMs;
+            // The worker keeps writing into result after a timeout, so the caller gets a new one.
             if (!task.Wait(timeout)) {
-                result.Success  = false;
-                result.Code     = (int)ExitCode.Timeout;
-                result.Message  = "解析模板超时（" + timeout + "ms）";
-                result.ElapsedMs = sw.ElapsedMilliseconds;
-                return result;
+                return new InspectResult {
+                    Success  = false,
+                    Code     = (int)ExitCode.Timeout,
+                    Message  = "解析模板超时（" + timeout + "ms）",
+                    ElapsedMs = sw.ElapsedMilliseconds
+                };
             }
             result.ElapsedMs = sw.ElapsedMilliseconds;
             if (fail != null) {
