@@ -502,8 +502,7 @@ namespace BarTenderPrinter {
             try {
                 var saveType = asm.GetType("Seagull.BarTender.Print.SaveOptions", false, true);
                 if (saveType != null) {
-                    var no = Enum.Parse(saveType, "DoNotSaveChanges");
-                    Invoke(document, "Close", no);          // Document.Close(SaveOptions)
+                    Invoke(document, "Close", Enum.Parse(saveType, "DoNotSaveChanges"));   // Document.Close(SaveOptions)
                 } else {
                     Invoke(document, "Close");
                 }
@@ -709,11 +708,11 @@ namespace BarTenderPrinter {
             // No match throws MissingMethodException naming the type, the method and the argument
             // count.
             if (candidates.Count == 0) throw new MissingMethodException(target.GetType().FullName, method + "（" + args.Length + " 个参数）");
-            var target2 = candidates.Count == 1 ? candidates[0] : PickMostSpecific(candidates, args);
-            var pa = target2.GetParameters();
+            var chosen = candidates.Count == 1 ? candidates[0] : PickMostSpecific(candidates, args);
+            var pa = chosen.GetParameters();
             var converted = new object[args.Length];
             for (var i = 0; i < args.Length; i++) converted[i] = ConvertTo(pa[i].ParameterType, args[i]);
-            return target2.Invoke(target, converted);
+            return chosen.Invoke(target, converted);
         }
 
         /// <summary>
