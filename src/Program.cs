@@ -132,7 +132,7 @@ namespace BarTenderPrinter
                         { "osVersion", Environment.OSVersion.VersionString },
                         { "machineName", Environment.MachineName },
                         { "exeVersion", AppVersion },
-                        { "defaultBartenderHome", @"C:\Program Files\Seagull\BarTender 2022" },
+                        { "defaultBartenderHome", BarTenderSdk.DefaultInstallDir },
                     }
                 },
                 { "barTender", new Dictionary<string, object>

@@ -41,10 +41,10 @@ namespace BarTenderPrinter {
 
         /// <summary>
         /// Fallback directories tried in order after the registry; the first one that exists and
-        /// holds the SDK assembly wins. The first entry equals DefaultInstallDir.
+        /// holds the SDK assembly wins. The first entry is DefaultInstallDir.
         /// </summary>
         static readonly string[] ProbeDirs = new string[] {
-            @"C:\Program Files\Seagull\BarTender 2022",
+            DefaultInstallDir,
             @"C:\Program Files\Seagull\BarTender Suite",
             @"C:\Program Files (x86)\Seagull\BarTender Suite",
             @"C:\Program Files\Seagull\BarTender",
@@ -552,7 +552,7 @@ namespace BarTenderPrinter {
                     { "name",      p.Name },
                     { "type",      t.Name },
                     { "writable",  p.CanWrite },
-                    { "value",     val == null ? (object)null : Convert.ToString(val) }
+                    { "value",     val == null ? null : Convert.ToString(val) }
                 });
             }
             return list;
